@@ -129,7 +129,7 @@ internal static class Program
             {
                 FileName = chrome,
                 UseShellExecute = false,
-                ArgumentList = { "chrome://extensions/" },
+                Arguments = "chrome://extensions/",
             });
             return;
         }
@@ -149,7 +149,7 @@ internal static class Program
         {
             FileName = "explorer.exe",
             UseShellExecute = false,
-            ArgumentList = { "/select,", manifestPath },
+            Arguments = "/select, \"" + manifestPath + "\"",
         });
     }
 
@@ -193,7 +193,7 @@ internal static class Program
         }
 
         var pathEnv = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
-        foreach (var dir in pathEnv.Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
+        foreach (var dir in pathEnv.Split(new[] { Path.PathSeparator }, StringSplitOptions.RemoveEmptyEntries))
         {
             try
             {
