@@ -8,7 +8,8 @@ namespace ONE.Tests;
 /// </summary>
 internal static class Run
 {
-    public static readonly string Stubs = Path.Combine(FindRepository(), "stubs");
+    public static readonly string Repository = FindRepository();
+    public static readonly string Stubs = Path.Combine(Repository, "stubs");
 
     public static string NewFolder()
     {
