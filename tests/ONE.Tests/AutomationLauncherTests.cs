@@ -20,12 +20,14 @@ public class AutomationLauncherTests
         File.SetUnixFileMode(path, (UnixFileMode)0b111_101_101);
     }
 
+    private string Updater => Path.Combine(root, "Updater", "OneUpdater.exe");
+
     private string TaskFile(string name) => Path.Combine(home, ".schtasks", name);
 
     [Fact]
     public void AutoUpdateReturnsTheUpdatersExitCode()
     {
-        WriteScript(Path.Combine(root, "Updater", "OneUpdater.exe"), "exit 3");
+        WriteScript(Updater, "exit 3");
 
         Assert.Equal(3, Launch("auto-update", "--root", root).Exit);
     }
@@ -35,7 +37,7 @@ public class AutomationLauncherTests
     [InlineData("done", 12)]
     public void AutoUpdateWaitsForTheResultOfAHandoff(string result, int expected)
     {
-        WriteScript(Path.Combine(root, "Updater", "OneUpdater.exe"),
+        WriteScript(Updater,
             $"echo \"result file: $ONE_UPDATER_RESULT\"\n(sleep 0.5; printf '{result}' > \"$ONE_UPDATER_RESULT\") &\nexit 100");
 
         var (exit, output) = Launch("auto-update", "--root", root);
@@ -51,7 +53,7 @@ public class AutomationLauncherTests
         var (exit, output) = Launch("auto-update", "--root", root);
 
         Assert.Equal(1, exit);
-        Assert.Contains("ONE updater 없음: " + Path.Combine(root, "Updater", "OneUpdater.exe"), output);
+        Assert.Contains("ONE updater 없음: " + Updater, output);
     }
 
     [Fact]
@@ -60,7 +62,7 @@ public class AutomationLauncherTests
         var engine = Path.Combine(root, "Engine", "Updater");
         WriteScript(Path.Combine(engine, "OneUpdater.exe"), "exit 0");
         File.WriteAllText(Path.Combine(engine, "OneUpdater.csproj"), "");
-        WriteScript(Path.Combine(root, "Updater", "OneUpdater.exe"), "exit 0");
+        WriteScript(Updater, "exit 0");
         WriteScript(Path.Combine(root, "update.cmd"), "exit 0");
         string DryRun() => Launch("auto-update", "--root", root, "--dry-run").Output;
 
@@ -69,14 +71,14 @@ public class AutomationLauncherTests
         Assert.Contains($"DRY-RUN: dotnet run --project \"{engine}/OneUpdater.csproj\" -- --root \"{root}\" --quiet", DryRun());
         Directory.Delete(Path.Combine(root, "Engine"), true);
         Assert.Contains($"DRY-RUN: {root}/Updater/OneUpdater.exe --root \"{root}\" --quiet", DryRun());
-        File.Delete(Path.Combine(root, "Updater", "OneUpdater.exe"));
+        File.Delete(Updater);
         Assert.Contains($"DRY-RUN: {root}/update.cmd --quiet", DryRun());
     }
 
     [Fact]
     public void RegisterKeepsBothTasksAndRunsTheUpdaterOnce()
     {
-        WriteScript(Path.Combine(root, "Updater", "OneUpdater.exe"), "echo \"updater: $*\"");
+        WriteScript(Updater, "echo \"updater: $*\"");
 
         var missing = Launch("register-auto-update", "--root", root);
         Assert.Equal(1, missing.Exit);
@@ -96,7 +98,7 @@ public class AutomationLauncherTests
     [Fact]
     public void UnregisterRemovesBothTasksAndIgnoresMissingOnes()
     {
-        WriteScript(Path.Combine(root, "Updater", "OneUpdater.exe"), "exit 0");
+        WriteScript(Updater, "exit 0");
         File.WriteAllText(Path.Combine(root, "auto-update.cmd"), "");
         Assert.Equal(0, Launch("register-auto-update", "--root", root).Exit);
 
@@ -113,7 +115,7 @@ public class AutomationLauncherTests
     public void DryRunPrintsEachCommandAndRunsNothing()
     {
         File.WriteAllText(Path.Combine(root, "auto-update.cmd"), "");
-        WriteScript(Path.Combine(root, "Updater", "OneUpdater.exe"), "echo updater ran");
+        WriteScript(Updater, "echo updater ran");
 
         var (exit, output) = Launch("REGISTER-AUTO-UPDATE", "-Root", root, "--dry-run");
 
