@@ -273,8 +273,8 @@ internal static class Program
             }
 
             // Trailing separators are trimmed so every path built from Root and passed as --root
-            // has one canonical form. A bare drive root such as "C:\" becomes "C:".
-            root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            // has one canonical form. A bare drive root such as "C:\" keeps its separator.
+            root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
             return new Options(command, root, dryRun);
         }
     }
