@@ -28,7 +28,7 @@ public class ChromeExtensionSetupTests
         var directory = Path.Combine(folder, "setup");
         Directory.CreateDirectory(directory);
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-        var built = Path.Combine(Run.Repository, "002_ONEChromeExtensionSetup", "bin", configuration, "net48", "ONE.ChromeExtensionSetup.exe");
+        var built = Path.Combine(Run.Repository, "src", "ONE.ChromeExtensionSetup", "bin", configuration, "net48", "ONE.ChromeExtensionSetup.exe");
         var exe = Path.Combine(directory, "ONE.ChromeExtensionSetup.exe");
         File.Copy(built, exe, true);
         return Run.Start(home, stubsOnPath, "mono", [exe, .. arguments]);
